@@ -31,6 +31,14 @@ internal readonly struct PartSpec
     }
 }
 
+/// <summary>A box, a cylinder laid along Z, or the flat printed label quad.</summary>
+internal enum PartShape
+{
+    Box,
+    CylinderZ,
+    Label,
+}
+
 /// <summary>A surface look: colour, metallic and smoothness.</summary>
 internal readonly struct MaterialSpec
 {

@@ -110,6 +110,17 @@ internal sealed class DispenserSnapshot
 }
 
 /// <summary>
+/// What the host tells clients about a dispense, sent as one byte.
+/// </summary>
+internal enum DispenseEvent : byte
+{
+    Started,
+    Dispensed,
+    Ended,
+    Denied,
+}
+
+/// <summary>
 /// One customer at a time, timed out so a lost pack can never wedge the machine.
 /// </summary>
 internal sealed class DispenseLock

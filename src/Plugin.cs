@@ -301,7 +301,7 @@ namespace ShipSmokeDispenser
             var parent = available ? found.GetComponent<AutoParentToShip>() : null;
             var position = parent ? parent.positionOffset : Vector3.zero;
             var rotation = parent ? parent.rotationOffset : Vector3.zero;
-            const int Length = DispenserSnapshot.EncodedLength;
+            const int Length = DispenserSnapshot.Size;
             var packet = new DispenserSnapshot
             {
                 Enabled = enabledConfig.Value,
@@ -340,9 +340,9 @@ namespace ShipSmokeDispenser
             // state changes.
             if (!network || network.IsServer || sender != NetworkManager.ServerClientId
                 || !DispenserSnapshot.HasPayload(reader.Length, reader.Position)
-                || !reader.TryBeginRead(DispenserSnapshot.EncodedLength)) return;
+                || !reader.TryBeginRead(DispenserSnapshot.Size)) return;
             int received = reader.Length, offset = reader.Position;
-            var bytes = new byte[DispenserSnapshot.EncodedLength];
+            var bytes = new byte[DispenserSnapshot.Size];
             reader.ReadBytesSafe(ref bytes, bytes.Length);
             if (!DispenserSnapshot.TryDecode(bytes, out var state)) return;
             bool enabled = state.Enabled, available = state.Available;
@@ -646,4 +646,12 @@ namespace ShipSmokeDispenser
     }
 
     public sealed class DispenserMarker : MonoBehaviour { }
+
+    /// <summary>
+    /// Lives on the kept runner object: runs the plugin's coroutines and calls Tick every frame.
+    /// </summary>
+    internal sealed class Runner : MonoBehaviour
+    {
+        private void Update() => Plugin.Instance.Tick();
+    }
 }

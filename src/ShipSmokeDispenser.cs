@@ -280,39 +280,3 @@ public sealed class Plugin : BaseUnityPlugin
 }
 
 public sealed class DispenserMarker : MonoBehaviour {}
-
-[HarmonyPatch(typeof(InteractTrigger),"Interact")]
-internal static class InteractionPatch
-{
-    /// <summary>
-    /// First priority means this prefix runs before other mods' prefixes on the same method.
-    /// </summary>
-    [HarmonyPrefix,HarmonyPriority(Priority.First)]
-    private static bool Prefix(InteractTrigger __instance,Transform __0)
-    { if(!__instance.GetComponent<DispenserMarker>()) return true; if(__instance.interactable && __0 && Plugin.Instance) Plugin.Instance.Interact(__0.GetComponent<GameNetcodeStuff.PlayerControllerB>()); return false; }
-}
-
-[HarmonyPatch(typeof(Terminal),"Awake")]
-internal static class TerminalFurniturePatch
-{
-    [HarmonyPostfix]
-    private static void Postfix(Terminal __instance)
-    { Plugin.Instance.ConfigureFurniture(); }
-}
-internal sealed class RequestGate
-{
-    private readonly Dictionary<ulong,(uint sequence,double time)> accepted=new();
-    internal bool TryAccept(ulong client,uint sequence,double now,double cooldown)
-    {
-        // Sequence 0 is always refused. The sender pre-increments from 0, so the first real
-        // request after a reset is 1.
-        if(sequence==0 || double.IsNaN(now) || double.IsInfinity(now)) return false;
-        // A request passes only if its sequence is higher than the last accepted one for that
-        // client and at least the cooldown has elapsed. With a cooldown of 0.35 and sequence 4
-        // accepted at 10.0, sequence 5 at 10.2 fails (0.2 < 0.35), sequence 5 at 10.4 passes, and
-        // a repeated 4 always fails.
-        if(accepted.TryGetValue(client,out var previous) && (sequence<=previous.sequence || now-previous.time<cooldown)) return false;
-        accepted[client]=(sequence,now); return true;
-    }
-    internal void Remove(ulong client){accepted.Remove(client);} internal void Clear(){accepted.Clear();}
-}
