@@ -51,7 +51,7 @@ namespace BepInEx
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
     }
 }

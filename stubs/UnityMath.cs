@@ -134,8 +134,7 @@ namespace UnityEngine
 
         private static float Degrees(double radians)
         {
-            double d = Math.Round(radians * 180.0 / Math.PI, 4) % 360.0;
-            return (float)(d < 0 ? d + 360.0 : d);
+            return (float)((Math.Round(radians * 180.0 / Math.PI, 4) % 360.0 + 360.0) % 360.0);
         }
     }
 
