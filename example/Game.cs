@@ -113,7 +113,6 @@ public sealed class Game
         {
             terminal.groupCredits -= price;
             Spawn(index);
-            SaveShip();
             Say($"bought the {Dispenser} for {price} credits; {terminal.groupCredits} left");
         }
     }
@@ -132,7 +131,8 @@ public sealed class Game
         round.SpawnedShipUnlockables[index] = spawned;
     }
 
-    private void SaveShip()
+    /// <summary>The game saves the ship's furniture when the host quits.</summary>
+    public void SaveShip()
     {
         string save = GameNetworkManager.Instance.currentSaveFileName;
         foreach (var (index, spawned) in round.SpawnedShipUnlockables)
@@ -173,7 +173,6 @@ public sealed class Game
         int index = DispenserIndex;
         if (index < 0 || !round.unlockablesList.unlockables[index].hasBeenUnlockedByPlayer) { Say($"the {Dispenser} is not bought"); return; }
         round.unlockablesList.unlockables[index].inStorage = stored;
-        SaveShip();
         Say(stored ? $"put the {Dispenser} into storage" : $"took the {Dispenser} out of storage");
     }
 
@@ -181,7 +180,6 @@ public sealed class Game
     {
         if (!round.SpawnedShipUnlockables.TryGetValue(DispenserIndex, out var spawned)) { Say($"the {Dispenser} is not bought"); return; }
         ShipBuildModeManager.Instance.PlaceShipObject(new Vector3(x, y, z), spawned.transform.eulerAngles, spawned.GetComponent<PlaceableShipObject>());
-        SaveShip();
         Say($"placed the {Dispenser} at {spawned.transform.position}");
     }
 

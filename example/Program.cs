@@ -12,5 +12,6 @@ public static class Program
     {
         var session = new Session(args.Length > 0 ? args[0] : "game", Console.Out);
         for (string line; (line = Console.ReadLine()) != null && session.Run(line);) { }
+        session.Quit();
     }
 }

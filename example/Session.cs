@@ -85,6 +85,9 @@ public sealed class Session
         return true;
     }
 
+    /// <summary>The host quits the game, which saves it.</summary>
+    public void Quit() => Host.SaveShip();
+
     private void Step()
     {
         Host.Step(Frame);
