@@ -32,7 +32,6 @@ namespace BepInEx
 
     public sealed class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -83,7 +82,7 @@ namespace BepInEx.Bootstrap
                     continue;
                 }
                 log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-                var info = PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
+                var info = PluginInfos[metadata.GUID] = new PluginInfo();
                 try { info.Instance = (BaseUnityPlugin)manager.AddComponent(type); }
                 catch (Exception ex)
                 {

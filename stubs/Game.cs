@@ -19,7 +19,6 @@ namespace GameNetcodeStuff
 
 public class Item : ScriptableObject
 {
-    public string itemName;
     public GameObject spawnPrefab;
     public Vector3 restingRotation;
     public int floorYOffset;

@@ -13,7 +13,7 @@ namespace LethalLib
 
 namespace LethalLib.Modules
 {
-    public enum StoreType { None, ShipUpgrade, Decor }
+    public enum StoreType { ShipUpgrade = 1 }
 
     public static class NetworkPrefabs
     {

@@ -17,7 +17,7 @@ namespace LethalSmokes
         private void Awake()
         {
             var prefab = NetworkPrefabs.CreateNetworkPrefab("Cigarette");
-            var item = new Item { name = "Cigarette", itemName = "Cigarette", spawnPrefab = prefab, restingRotation = new Vector3(0f, 0f, 90f), floorYOffset = 90 };
+            var item = new Item { name = "Cigarette", spawnPrefab = prefab, restingRotation = new Vector3(0f, 0f, 90f), floorYOffset = 90 };
             var cigarette = prefab.AddComponent<Cigarette>();
             cigarette.itemProperties = item;
             cigarette.scrapValue = 5;

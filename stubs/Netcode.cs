@@ -55,10 +55,7 @@ namespace Unity.Netcode
         public readonly Dictionary<ulong, NetworkObject> SpawnedObjects = new Dictionary<ulong, NetworkObject>();
     }
 
-    public sealed class NetworkClient
-    {
-        public ulong ClientId;
-    }
+    public sealed class NetworkClient { }
 
     public struct FastBufferWriter : IDisposable
     {
@@ -143,7 +140,7 @@ namespace Unity.Netcode
             IsServer = IsListening = IsConnectedClient = true;
             LocalClientId = ServerClientId;
             CustomMessagingManager = new CustomMessagingManager(this);
-            clients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
+            clients[ServerClientId] = new NetworkClient();
             OnClientConnectedCallback?.Invoke(ServerClientId);
             return true;
         }
@@ -214,7 +211,7 @@ namespace Unity.Netcode
                 switch (r.ReadByte())
                 {
                     case Connect when IsServer:
-                        clients[from] = new NetworkClient { ClientId = from };
+                        clients[from] = new NetworkClient();
                         Send(from, Approved, w => w.Write(from));
                         foreach (var spawned in SpawnManager.SpawnedObjects.Values) SendSpawn(from, spawned);
                         OnClientConnectedCallback?.Invoke(from);

@@ -120,12 +120,11 @@ namespace UnityEngine
             foreach (var x in new[] { -.5f, .5f })
                 foreach (var y in new[] { -.5f, .5f })
                     foreach (var z in new[] { -.5f, .5f })
-                        corners.Add(new Vector3(x, type == PrimitiveType.Cylinder ? y * 2f : y, z));
+                        corners.Add(new Vector3(x, y, z));
             mesh.vertices = corners.ToArray();
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("HDRP/Lit"));
-            var box = go.AddComponent<BoxCollider>();
-            box.size = type == PrimitiveType.Cylinder ? new Vector3(1f, 2f, 1f) : Vector3.one;
+            go.AddComponent<BoxCollider>();
             return go;
         }
     }
@@ -138,11 +137,6 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-    }
-
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
     }
 
     public sealed class Coroutine
@@ -158,7 +152,7 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal bool awoken, started;
@@ -223,7 +217,7 @@ namespace UnityEngine
             var behaviours = Live().SelectMany(go => go.components).OfType<MonoBehaviour>().ToList();
             foreach (var behaviour in behaviours)
             {
-                if (!behaviour || !behaviour.enabled || !behaviour.gameObject.activeInHierarchy) continue;
+                if (!behaviour || !behaviour.gameObject.activeInHierarchy) continue;
                 if (!behaviour.started)
                 {
                     behaviour.started = true;
@@ -315,10 +309,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Events
 {
+    /// <summary>Nothing here adds listeners: the dispenser hands its trigger fresh events.</summary>
     public class UnityEvent<T0>
     {
-        private readonly List<Action<T0>> listeners = new List<Action<T0>>();
-        public void AddListener(Action<T0> call) => listeners.Add(call);
-        public void Invoke(T0 arg) { foreach (var listener in listeners.ToList()) listener(arg); }
+        public void Invoke(T0 arg) { }
     }
 }

@@ -119,7 +119,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class AudioSource : Behaviour
+    public sealed class AudioSource : Component
     {
         /// <summary>Every clip played in this game instance, oldest first.</summary>
         public static readonly List<AudioClip> Played = new List<AudioClip>();
