@@ -42,11 +42,10 @@ namespace Unity.Netcode
         public NetworkObjectReference(NetworkObject networkObject) => id = networkObject.NetworkObjectId;
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
 
-        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        public bool TryGet(out NetworkObject networkObject)
         {
             networkObject = null;
-            var manager = networkManager ?? NetworkManager.Singleton;
-            return manager && manager.SpawnManager.SpawnedObjects.TryGetValue(id, out networkObject) && networkObject;
+            return NetworkManager.Singleton && NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(id, out networkObject) && networkObject;
         }
     }
 
@@ -65,8 +64,7 @@ namespace Unity.Netcode
         public void WriteValueSafe<T>(in T value) where T : unmanaged =>
             stream.Write(MemoryMarshal.AsBytes(new ReadOnlySpan<T>(in value)));
 
-        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0) =>
-            stream.Write(value, offset, size < 0 ? value.Length : size);
+        public void WriteBytesSafe(byte[] value, int size) => stream.Write(value, 0, size);
 
         internal byte[] ToArray() => stream.ToArray();
         public void Dispose() { }
@@ -87,9 +85,9 @@ namespace Unity.Netcode
             Position += Unsafe.SizeOf<T>();
         }
 
-        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0)
+        public void ReadBytesSafe(ref byte[] value, int size)
         {
-            Array.Copy(data, Position, value, offset, size);
+            Array.Copy(data, Position, value, 0, size);
             Position += size;
         }
     }

@@ -48,9 +48,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent)
             where T : Object => (T)Engine.Clone(original, parent, t => { t.position = position; t.rotation = rotation; });
-
-        public override bool Equals(object other) => ReferenceEquals(this, other);
-        public override int GetHashCode() => base.GetHashCode();
     }
 
     public class ScriptableObject : Object { }
