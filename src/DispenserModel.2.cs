@@ -4,7 +4,7 @@ using System.IO;
 using System.Reflection;
 using UnityEngine;
 
-namespace ShipSmokeDispenser;
+namespace ShipSmokeDispenser.Legacy;
 
 /// <summary>
 /// Builds the visible box-shaped dispenser under a furniture object and adapts that object's

@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace ShipSmokeDispenser;
+namespace ShipSmokeDispenser.Legacy;
 
 /// <summary>
 /// Fixed-length network state. Field order in Encode and TryDecode must stay the same.

@@ -6,7 +6,7 @@ using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 
-namespace ShipSmokeDispenser;
+namespace ShipSmokeDispenser.Legacy;
 
 /// <summary>
 /// Tags dispenser furniture instances so that patches and lookups can find them.

@@ -9,7 +9,7 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 
-namespace ShipSmokeDispenser;
+namespace ShipSmokeDispenser.Legacy;
 
 [BepInPlugin(Id, "Ship Smoke Dispenser", Version), BepInDependency(SmokesId, "1.0.0"), BepInDependency("evaisa.lethallib", "1.2.0")]
 public sealed class Plugin : BaseUnityPlugin
