@@ -636,7 +636,7 @@ namespace ShipSmokeDispenser
             requests.Clear();
             handshakePeers.Clear();
             localSequence = 0;
-            StopAllCoroutines();
+            runner.StopAllCoroutines();
             hostHasFurniture = applyHostPlacement = false;
             hostFurnitureId = 0;
             hostPositionOffset = hostRotationOffset = Vector3.zero;
