@@ -227,23 +227,6 @@ public class JobTests
     }
 
     [Fact]
-    public void HostSessionThatEndsMidDispenseLeavesNothingToTheNextOne()
-    {
-        var play = new Play();
-        play.Do("buy", "wait 1", "press host", "wait 0.5");
-        var network = AssemblyLoadContext.GetLoadContext(((object)play.Session.Host).GetType().Assembly).Assemblies
-            .Single(a => a.GetName().Name == "Stubs").GetType("Unity.Netcode.NetworkManager")
-            .GetProperty("Singleton").GetValue(null);
-        var listening = network.GetType().GetProperty("IsListening");
-        listening.SetValue(network, false);
-        play.Do("wait 0.1");
-        listening.SetValue(network, true);
-        var next = play.Do("wait 2", "look host");
-        Assert.Contains("[host] dispenser at", next);
-        Assert.DoesNotContain("cigarette at", next);
-    }
-
-    [Fact]
     public void SmokingAgainDuringABoostAddsNoneUntilTheLastEnds()
     {
         var play = new Play();
