@@ -15,7 +15,7 @@ internal static class DispenserAudio
     internal static AudioClip Ding;
 
     /// <summary>How long a pull animation runs.</summary>
-    internal static float KnobSeconds => Knob ? Knob.length : 2f;
+    internal static float KnobSeconds => Knob ? Knob.length : DispenseSound.FallbackKnobSeconds;
 
     internal static void Load(ManualLogSource log)
     {

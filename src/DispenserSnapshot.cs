@@ -60,7 +60,7 @@ internal sealed class DispenserSnapshot
         // These are raw checks before reading. Bytes 4 to 6 are the bools and must be 0 or 1, and
         // byte 7 is the cost, from 0 to MaxCost.
         if (data == null || data.Length != Size || data[4] > 1 || data[5] > 1 || data[6] > 1
-            || data[7] > (byte)DispensePricing.MaxCost)
+            || data[7] > DispensePricing.MaxCost)
         {
             return false;
         }

@@ -34,7 +34,7 @@ namespace ShipSmokeDispenser
             Vector3[] meshVertices = mesh.vertices;
             // The cube's vertices span ±0.5, so this yields a 0.55 × 0.77 × 0.32 m box, just
             // inside the 0.56 × 0.78 × 0.34 collider.
-            for (int i = 0; i < meshVertices.Length; i++) meshVertices[i] = Vector3.Scale(meshVertices[i], new Vector3(.55f,.77f,.32f));
+            for (int i = 0; i < meshVertices.Length; i++) meshVertices[i] = Vector3.Scale(meshVertices[i], new Vector3(DispenserDesign.Width, DispenserDesign.Height, DispenserDesign.Depth));
             mesh.vertices = meshVertices; mesh.RecalculateBounds();
             MeshFilter meshFilter = Prefab.AddComponent<MeshFilter>(); meshFilter.sharedMesh = mesh; MeshRenderer renderer = Prefab.AddComponent<MeshRenderer>(); renderer.sharedMaterial = source.GetComponent<MeshRenderer>().sharedMaterial;
             // The renderer stays off, and the mesh serves only as the placement outline. yOffset
@@ -61,7 +61,7 @@ namespace ShipSmokeDispenser
             };
             // The overload is picked by its shape, and the shop enum type is read from its third
             // parameter. Single throws if no overload or more than one matches.
-            System.Reflection.MethodInfo adder = lib.GetType("LethalLib.Modules.Unlockables").GetMethods(BindingFlags.Public | BindingFlags.Static).Single(m => m.Name == "RegisterUnlockable" && m.GetParameters().Length == 3 && m.GetParameters()[0].ParameterType == typeof(UnlockableItem) && m.GetParameters()[1].ParameterType == typeof(int));
+            MethodInfo adder = lib.GetType("LethalLib.Modules.Unlockables").GetMethods(BindingFlags.Public | BindingFlags.Static).Single(m => m.Name == "RegisterUnlockable" && m.GetParameters().Length == 3 && m.GetParameters()[0].ParameterType == typeof(UnlockableItem) && m.GetParameters()[1].ParameterType == typeof(int));
             Type shopType = adder.GetParameters()[2].ParameterType;
             // This registers the item as a ship upgrade priced at 150. Enum.Parse throws if that
             // name is absent.

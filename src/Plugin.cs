@@ -13,8 +13,8 @@ using UnityEngine;
 
 namespace ShipSmokeDispenser
 {
-    [BepInPlugin("fenvalio.shipsmokedispenser", "Ship Smoke Dispenser", "0.3.4")]
-    [BepInDependency("com.roandegraaf.lethalsmokes", "1.0.0")]
+    [BepInPlugin(Id, "Ship Smoke Dispenser", Version)]
+    [BepInDependency(SmokesId, "1.0.0")]
     [BepInDependency("evaisa.lethallib", "1.2.0")]
     public sealed class Plugin : BaseUnityPlugin
     {
@@ -70,7 +70,7 @@ namespace ShipSmokeDispenser
                 "Host: create the unlimited dispenser in the ship.");
             costConfig = Config.Bind("Dispenser", "CigaretteCost", 0,
                 new ConfigDescription("Host: credits taken from the team for each cigarette. 0 makes cigarettes free.",
-                    new AcceptableValueRange<int>(0, 10)));
+                    new AcceptableValueRange<int>(0, DispensePricing.MaxCost)));
             RemoveRetiredConfig();
             DispenserAudio.Load(Logger);
             var assembly = Chainloader.PluginInfos[SmokesId].Instance.GetType().Assembly;
@@ -307,7 +307,7 @@ namespace ShipSmokeDispenser
                 Enabled = enabledConfig.Value,
                 Available = available,
                 Busy = dispenseLock.IsBusy(Time.unscaledTime),
-                Cost = (byte)Mathf.Clamp(costConfig.Value, 0, 10),
+                Cost = (byte)Mathf.Clamp(costConfig.Value, 0, DispensePricing.MaxCost),
                 NetworkId = available ? found.GetComponent<NetworkObject>().NetworkObjectId : 0,
                 X = position.x, Y = position.y, Z = position.z,
                 Pitch = rotation.x, Yaw = rotation.y, Roll = rotation.z,
@@ -421,7 +421,7 @@ namespace ShipSmokeDispenser
             // have passed.
             if (!requests.TryAccept(sender, sequence)) return;
             // The cost comes from the host config, not the snapshot value.
-            int cost = Mathf.Clamp(costConfig.Value, 0, 10);
+            int cost = Mathf.Clamp(costConfig.Value, 0, DispensePricing.MaxCost);
             if (cost > 0)
             {
                 if (!terminal) { Logger.LogWarning("No terminal found; cannot charge for a cigarette."); return; }
@@ -524,7 +524,8 @@ namespace ShipSmokeDispenser
                 new Vector3(outletX, outletY, outletZ));
             // Only items within 0.1 units of the outlet are treated as freshly dispensed (0.1² =
             // 0.01 compared squared).
-            if ((item.transform.position - outlet).sqrMagnitude > 0.1f * 0.1f) return;
+            if ((item.transform.position - outlet).sqrMagnitude
+                > TrayPlacement.OutletMatchDistance * TrayPlacement.OutletMatchDistance) return;
             float machine = furniture.transform.eulerAngles.y;
             float landing = TrayPlacement.LandingYaw(machine);
             item.floorYRot = TrayPlacement.FloorYRot(landing, item.itemProperties.floorYOffset);
