@@ -82,10 +82,10 @@ namespace ShipSmokeDispenser
             Logger.LogInfo($"Registered dispenser network prefab hash={Furniture.PrefabHash}.");
             harmony = new Harmony(Id);
             harmony.PatchAll();
-            var host = new GameObject("ShipSmokeDispenser.Runner");
-            host.hideFlags = HideFlags.HideAndDontSave;
-            DontDestroyOnLoad(host);
-            runner = host.AddComponent<Runner>();
+            var runnerObject = new GameObject("ShipSmokeDispenser.Runner");
+            runnerObject.hideFlags = HideFlags.HideAndDontSave;
+            DontDestroyOnLoad(runnerObject);
+            runner = runnerObject.AddComponent<Runner>();
             SmokeSpeedFix.Apply(harmony, assembly, Logger);
             Logger.LogInfo("Ship Smoke Dispenser 0.3.4 loaded. "
                 + "Install on host AND all clients, alongside LethalSmokes.");
@@ -240,14 +240,14 @@ namespace ShipSmokeDispenser
                     "ShipSmokeDispenser.CenteredPlacementV1", save, false);
                 if (!alreadyCentered || !Furniture.Item.hasBeenMoved)
                 {
-                    var network = furniture.GetComponent<NetworkObject>();
+                    var networkObject = furniture.GetComponent<NetworkObject>();
                     var position = Furniture.DefaultPosition();
                     var rotation = StartOfRound.Instance.elevatorTransform.eulerAngles;
                     var placeable = furniture.GetComponent<PlaceableShipObject>();
                     // Placed locally first, then through the server RPC so every client receives
                     // the same position.
                     ShipBuildModeManager.Instance.PlaceShipObject(position, rotation, placeable, false);
-                    ShipBuildModeManager.Instance.PlaceShipObjectServerRpc(position, rotation, network,
+                    ShipBuildModeManager.Instance.PlaceShipObjectServerRpc(position, rotation, networkObject,
                         (int)GameNetworkManager.Instance.localPlayerController.playerClientId);
                     ES3.Save("ShipSmokeDispenser.CenteredPlacementV1", true, save);
                     Logger.LogInfo("Placed cigarette dispenser in the centre of the ship; subsequent furniture moves are preserved.");
@@ -301,7 +301,6 @@ namespace ShipSmokeDispenser
             var parent = available ? found.GetComponent<AutoParentToShip>() : null;
             var position = parent ? parent.positionOffset : Vector3.zero;
             var rotation = parent ? parent.rotationOffset : Vector3.zero;
-            const int Length = DispenserSnapshot.Size;
             var packet = new DispenserSnapshot
             {
                 Enabled = enabledConfig.Value,
@@ -312,7 +311,7 @@ namespace ShipSmokeDispenser
                 X = position.x, Y = position.y, Z = position.z,
                 Pitch = rotation.x, Yaw = rotation.y, Roll = rotation.z,
             }.Encode();
-            using var writer = new FastBufferWriter(Length, Allocator.Temp);
+            using var writer = new FastBufferWriter(DispenserSnapshot.Size, Allocator.Temp);
             writer.WriteBytesSafe(packet, packet.Length);
             network.CustomMessagingManager.SendNamedMessage(Settings, client, writer);
         }
@@ -345,7 +344,7 @@ namespace ShipSmokeDispenser
             var bytes = new byte[DispenserSnapshot.Size];
             reader.ReadBytesSafe(ref bytes, bytes.Length);
             if (!DispenserSnapshot.TryDecode(bytes, out var state)) return;
-            bool enabled = state.Enabled, available = state.Available;
+            bool available = state.Available;
             ulong networkId = state.NetworkId;
             var position = new Vector3(state.X, state.Y, state.Z);
             var rotation = new Vector3(state.Pitch, state.Yaw, state.Roll);
@@ -356,7 +355,7 @@ namespace ShipSmokeDispenser
             bool placementChanged = !haveSettings
                 || available != hostHasFurniture || networkId != hostFurnitureId
                 || position != hostPositionOffset || rotation != hostRotationOffset;
-            activeEnabled = enabled;
+            activeEnabled = state.Enabled;
             activeCost = state.Cost;
             localBusy = state.Busy;
             // Each busy snapshot extends the local busy window by another 10 seconds.
@@ -550,8 +549,7 @@ namespace ShipSmokeDispenser
             // The host cannot message itself, so its own event is handled directly.
             if (client == network.LocalClientId) { HandleEvent(kind); return; }
             using var writer = new FastBufferWriter(sizeof(byte), Allocator.Temp);
-            byte value = (byte)kind;
-            writer.WriteValueSafe(value);
+            writer.WriteValueSafe((byte)kind);
             network.CustomMessagingManager.SendNamedMessage(Event, client, writer);
         }
 
