@@ -61,8 +61,7 @@ internal static class DispenserDesign
     internal const float Depth = 0.32f;
     /// <summary>
     /// Lamp names the one material SetLamp recolours. Label names a material that DispenserModel
-    /// builds from a texture, so Materials has no entry for it. The printed label part spells it
-    /// "label", which must stay equal to this.
+    /// builds from a texture, so Materials has no entry for it.
     /// </summary>
     internal const string Lamp = "lamp";
     internal const string Label = "label";
@@ -81,7 +80,7 @@ internal static class DispenserDesign
 
     // The interactable field in the machine's local space.
     internal static readonly (float X, float Y, float Z, float W, float H, float D) InteractBox =
-        (0f, 0.11f, 0f, 0.54f, 0.53999996f, 0.3f);
+        (0f, 0.11f, 0f, 0.54f, 0.38f - InteractBottom, 0.3f);
 
     /// <summary>Closed UV rectangle of the printed label within its quad.</summary>
     internal static readonly (float U0, float V0, float U1, float V1) LabelUv =
@@ -125,17 +124,17 @@ internal static class DispenserDesign
 
     private static List<PartSpec> Build()
     {
-        var p = new List<PartSpec>();
+        var parts = new List<PartSpec>();
         // A box is centred on (x, y, z) with full extents w, h and d.
-        void box(string n, string m, float x, float y, float z,
+        void box(string name, string material, float x, float y, float z,
             float w, float h, float d, float rot = 0f)
         {
-            p.Add(new PartSpec(n, PartShape.Box, m, x, y, z, w, h, d, rot));
+            parts.Add(new PartSpec(name, PartShape.Box, material, x, y, z, w, h, d, rot));
         }
-        void tube(string n, string m, float x, float y, float z, float dia, float len)
+        void tube(string name, string material, float x, float y, float z, float dia, float len)
         {
             // The diameter fills both W and H, and len becomes D, the extent along Z.
-            p.Add(new PartSpec(n, PartShape.CylinderZ, m, x, y, z, dia, dia, len));
+            parts.Add(new PartSpec(name, PartShape.CylinderZ, material, x, y, z, dia, dia, len));
         }
 
         // --- Body.
@@ -167,7 +166,7 @@ internal static class DispenserDesign
         box("Header panel", "black", 0f, 0.275f, -0.170f, 0.44f, 0.11f, 0.006f);
         // A depth of 0 is used because the label is a flat quad. z = -0.1745 puts it 1.5 mm ahead
         // of the header panel's front face at -0.173.
-        p.Add(new PartSpec("Printed label", PartShape.Label, "label",
+        parts.Add(new PartSpec("Printed label", PartShape.Label, Label,
             0f, 0.275f, -0.1745f, 0.43f, 0.105f, 0f));
 
         // --- Display window.
@@ -210,7 +209,7 @@ internal static class DispenserDesign
 
         // --- Ready indicator on the lower band.
         tube("Lamp bezel", "chrome", 0.170f, -0.135f, -0.166f, 0.040f, 0.010f);
-        tube("Ready lamp", "lamp", 0.170f, -0.135f, -0.172f, 0.028f, 0.006f);
+        tube("Ready lamp", Lamp, 0.170f, -0.135f, -0.172f, 0.028f, 0.006f);
 
         // --- Outlet: chrome surround, dark opening, tilted flap ahead of it.
         box("Outlet surround", "chrome", 0f, -0.235f, -0.165f, 0.40f, 0.10f, 0.008f);
@@ -223,6 +222,6 @@ internal static class DispenserDesign
         box("Tray side left", "chrome", -0.188f, -0.268f, -0.205f, 0.012f, 0.04f, 0.08f);
         box("Tray side right", "chrome", 0.188f, -0.268f, -0.205f, 0.012f, 0.04f, 0.08f);
 
-        return p;
+        return parts;
     }
 }
