@@ -25,27 +25,78 @@ namespace ShipSmokeDispenser
             Assembly lib = Chainloader.PluginInfos["evaisa.lethallib"].Instance.GetType().Assembly;
             Type prefabs = lib.GetType("LethalLib.Modules.NetworkPrefabs");
             Prefab = (GameObject)prefabs.GetMethod("CreateNetworkPrefab", new[] { typeof(string) }).Invoke(null, new object[] { "fenvalio.shipsmokedispenser.Furniture.v2" });
-            PrefabHash = StablePrefabHash("fenvalio.shipsmokedispenser.Furniture.v2"); typeof(NetworkObject).GetField("GlobalObjectIdHash", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(Prefab.GetComponent<NetworkObject>(), PrefabHash);
+            PrefabHash = StablePrefabHash("fenvalio.shipsmokedispenser.Furniture.v2");
+            typeof(NetworkObject).GetField("GlobalObjectIdHash", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(Prefab.GetComponent<NetworkObject>(), PrefabHash);
             // A missing placement layer aborts registration, unlike the interaction and tray
             // layers, which fall back to 9 and 11.
-            int placeLayer = LayerMask.NameToLayer("PlaceableShipObjects"); if (placeLayer < 0) throw new InvalidOperationException("Missing native PlaceableShipObjects layer."); Prefab.layer = placeLayer; Prefab.tag = "PlaceableObject"; AudioSource audio = Prefab.AddComponent<AudioSource>(); audio.playOnAwake = false; audio.spatialBlend = 1f; audio.rolloffMode = AudioRolloffMode.Linear; audio.minDistance = 1f; audio.maxDistance = 12f; AutoParentToShip parent = Prefab.AddComponent<AutoParentToShip>(); PlaceableShipObject shipObject = Prefab.AddComponent<PlaceableShipObject>(); BoxCollider shipCollider = Prefab.AddComponent<BoxCollider>(); shipCollider.size = new Vector3(.56f,.78f,.34f);
+            int placeLayer = LayerMask.NameToLayer("PlaceableShipObjects");
+            if (placeLayer < 0) throw new InvalidOperationException("Missing native PlaceableShipObjects layer.");
+            Prefab.layer = placeLayer;
+            Prefab.tag = "PlaceableObject";
+            AudioSource audio = Prefab.AddComponent<AudioSource>();
+            audio.playOnAwake = false;
+            audio.spatialBlend = 1f;
+            audio.rolloffMode = AudioRolloffMode.Linear;
+            audio.minDistance = 1f;
+            audio.maxDistance = 12f;
+            AutoParentToShip parent = Prefab.AddComponent<AutoParentToShip>();
+            PlaceableShipObject shipObject = Prefab.AddComponent<PlaceableShipObject>();
+            BoxCollider shipCollider = Prefab.AddComponent<BoxCollider>();
+            shipCollider.size = new Vector3(.56f, .78f, .34f);
             GameObject source = GameObject.CreatePrimitive(PrimitiveType.Cube);
             Mesh mesh = UnityEngine.Object.Instantiate(source.GetComponent<MeshFilter>().sharedMesh);
             Vector3[] meshVertices = mesh.vertices;
             // The cube's vertices span ±0.5, so this yields a 0.55 × 0.77 × 0.32 m box, just
             // inside the 0.56 × 0.78 × 0.34 collider.
             for (int i = 0; i < meshVertices.Length; i++) meshVertices[i] = Vector3.Scale(meshVertices[i], new Vector3(DispenserDesign.Width, DispenserDesign.Height, DispenserDesign.Depth));
-            mesh.vertices = meshVertices; mesh.RecalculateBounds();
-            MeshFilter meshFilter = Prefab.AddComponent<MeshFilter>(); meshFilter.sharedMesh = mesh; MeshRenderer renderer = Prefab.AddComponent<MeshRenderer>(); renderer.sharedMaterial = source.GetComponent<MeshRenderer>().sharedMaterial;
+            mesh.vertices = meshVertices;
+            mesh.RecalculateBounds();
+            MeshFilter meshFilter = Prefab.AddComponent<MeshFilter>();
+            meshFilter.sharedMesh = mesh;
+            MeshRenderer renderer = Prefab.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = source.GetComponent<MeshRenderer>().sharedMaterial;
             // The renderer stays off, and the mesh serves only as the placement outline. yOffset
             // .39 is half the collider height of .78.
-            UnityEngine.Object.Destroy(source); renderer.enabled = false; shipObject.parentObject = parent; shipObject.mainMesh = meshFilter; shipObject.mainTransform = Prefab.transform; shipObject.placeObjectCollider = shipCollider; shipObject.yOffset = .39f; shipObject.AllowPlacementOnCounters = true; shipObject.AllowPlacementOnWalls = true; shipObject.overrideWallOffset = true; shipObject.wallOffset = .18f;
+            UnityEngine.Object.Destroy(source);
+            renderer.enabled = false;
+            shipObject.parentObject = parent;
+            shipObject.mainMesh = meshFilter;
+            shipObject.mainTransform = Prefab.transform;
+            shipObject.placeObjectCollider = shipCollider;
+            shipObject.yOffset = .39f;
+            shipObject.AllowPlacementOnCounters = true;
+            shipObject.AllowPlacementOnWalls = true;
+            shipObject.overrideWallOffset = true;
+            shipObject.wallOffset = .18f;
             Prefab.AddComponent<FurnitureMarker>();
-            GameObject interaction = new GameObject("Dispense interaction"); interaction.transform.SetParent(Prefab.transform, false); int interactLayer = LayerMask.NameToLayer("InteractableObject"); interaction.layer=interactLayer>=0?interactLayer:9; interaction.tag="InteractTrigger"; interaction.AddComponent<DispenserMarker>();
-            var interactBox = DispenserDesign.InteractBox; BoxCollider interactCollider = interaction.AddComponent<BoxCollider>(); interactCollider.center = new Vector3(interactBox.Item1,interactBox.Item2,interactBox.Item3); interactCollider.size = new Vector3(interactBox.Item4,interactBox.Item5,interactBox.Item6);
+            GameObject interaction = new GameObject("Dispense interaction");
+            interaction.transform.SetParent(Prefab.transform, false);
+            int interactLayer = LayerMask.NameToLayer("InteractableObject");
+            interaction.layer = interactLayer >= 0 ? interactLayer : 9;
+            interaction.tag = "InteractTrigger";
+            interaction.AddComponent<DispenserMarker>();
+            var interactBox = DispenserDesign.InteractBox;
+            BoxCollider interactCollider = interaction.AddComponent<BoxCollider>();
+            interactCollider.center = new Vector3(interactBox.X, interactBox.Y, interactBox.Z);
+            interactCollider.size = new Vector3(interactBox.W, interactBox.H, interactBox.D);
+            GameObject tray = new GameObject("Delivery tray");
+            tray.transform.SetParent(Prefab.transform, false);
+            int trayLayer = LayerMask.NameToLayer("Colliders");
+            tray.layer = trayLayer >= 0 ? trayLayer : 11;
+            var trayBox = DispenserDesign.TrayCollider;
+            BoxCollider trayCollider = tray.AddComponent<BoxCollider>();
+            trayCollider.center = new Vector3(trayBox.X, trayBox.Y, trayBox.Z);
+            trayCollider.size = new Vector3(trayBox.W, trayBox.H, trayBox.D);
             // Each event gets its own instance so none is null. The trigger is created
             // non-interactable.
-            GameObject tray = new GameObject("Delivery tray");tray.transform.SetParent(Prefab.transform,false);int trayLayer=LayerMask.NameToLayer("Colliders");tray.layer=trayLayer>=0?trayLayer:11;var trayBox=DispenserDesign.TrayCollider;BoxCollider trayCollider=tray.AddComponent<BoxCollider>();trayCollider.center=new Vector3(trayBox.Item1,trayBox.Item2,trayBox.Item3);trayCollider.size=new Vector3(trayBox.Item4,trayBox.Item5,trayBox.Item6);InteractTrigger trigger = interaction.AddComponent<InteractTrigger>(); trigger.onInteract = new InteractEvent(); trigger.onInteractEarly = new InteractEvent(); trigger.onInteractEarlyOtherClients = new InteractEvent(); trigger.onStopInteract = new InteractEvent(); trigger.onCancelAnimation = new InteractEvent(); trigger.holdingInteractEvent = new InteractEventFloat(); trigger.interactable = false;
+            InteractTrigger trigger = interaction.AddComponent<InteractTrigger>();
+            trigger.onInteract = new InteractEvent();
+            trigger.onInteractEarly = new InteractEvent();
+            trigger.onInteractEarlyOtherClients = new InteractEvent();
+            trigger.onStopInteract = new InteractEvent();
+            trigger.onCancelAnimation = new InteractEvent();
+            trigger.holdingInteractEvent = new InteractEventFloat();
+            trigger.interactable = false;
 
             Item = new UnlockableItem
             {
@@ -80,21 +131,39 @@ namespace ShipSmokeDispenser
             // This copies the place sound of the first placeable that isn't a dispenser. If there
             // is none, the sound stays unset.
             foreach (PlaceableShipObject vanilla in UnityEngine.Object.FindObjectsOfType<PlaceableShipObject>())
-                if (vanilla && vanilla.placeObjectSFX && !vanilla.GetComponent<FurnitureMarker>()) { placeable.placeObjectSFX = vanilla.placeObjectSFX; break; }
+                if (vanilla && vanilla.placeObjectSFX && !vanilla.GetComponent<FurnitureMarker>())
+                {
+                    placeable.placeObjectSFX = vanilla.placeObjectSFX;
+                    break;
+                }
             // The position is stored in elevator space, and the rotation copies the elevator's
             // world rotation.
-            parent.overrideOffset = true; parent.positionOffset = round.elevatorTransform.InverseTransformPoint(DefaultPosition()); parent.rotationOffset = round.elevatorTransform.eulerAngles;
+            parent.overrideOffset = true;
+            parent.positionOffset = round.elevatorTransform.InverseTransformPoint(DefaultPosition());
+            parent.rotationOffset = round.elevatorTransform.eulerAngles;
         }
 
         internal static Vector3 DefaultPosition()
         {
-            Bounds bounds = StartOfRound.Instance.shipInnerRoomBounds.bounds; Vector3 c = bounds.center;
+            Bounds bounds = StartOfRound.Instance.shipInnerRoomBounds.bounds;
+            Vector3 center = bounds.center;
             // This casts down from the room centre for the room height plus 5 m and rests 0.4 m
             // above the hit. On a miss it uses 0.4 m above the bounds floor.
-            return Physics.Raycast(c,Vector3.down,out RaycastHit hit,bounds.size.y+5f,LayerMask.GetMask("Room","Colliders"),QueryTriggerInteraction.Ignore)?hit.point+Vector3.up*.4f:new Vector3(c.x,bounds.min.y+.4f,c.z);
+            return Physics.Raycast(center, Vector3.down, out RaycastHit hit, bounds.size.y + 5f, LayerMask.GetMask("Room", "Colliders"), QueryTriggerInteraction.Ignore)
+                ? hit.point + Vector3.up * .4f
+                : new Vector3(center.x, bounds.min.y + .4f, center.z);
         }
-        // LOAD-BEARING: Must match across clients and updates for in-place saves.
-        internal static uint StablePrefabHash(string name) { unchecked { uint hash = 2166136261; foreach (char c in name) hash = (hash ^ c) * 16777619; return hash; } }
+
+        // Must match across clients and updates for in-place saves.
+        internal static uint StablePrefabHash(string name)
+        {
+            unchecked
+            {
+                uint hash = 2166136261;
+                foreach (char c in name) hash = (hash ^ c) * 16777619;
+                return hash;
+            }
+        }
 
         internal static int ResolveItem()
         {
@@ -135,8 +204,8 @@ namespace ShipSmokeDispenser
             foreach (NetworkObject netObj in network.SpawnManager.SpawnedObjects.Values)
                 if (netObj && netObj.IsSpawned)
                 {
-                    FurnitureMarker m = netObj.GetComponent<FurnitureMarker>();
-                    if (m && BindReplica(m)) return m;
+                    FurnitureMarker marker = netObj.GetComponent<FurnitureMarker>();
+                    if (marker && BindReplica(marker)) return marker;
                 }
             return null;
         }
@@ -148,5 +217,14 @@ namespace ShipSmokeDispenser
     /// The prefix runs before AutoParentToShip.Awake, so the replica carries the right unlockable
     /// id first. It passes false so Awake never writes to SpawnedShipUnlockables.
     /// </summary>
-    [HarmonyPatch(typeof(AutoParentToShip), "Awake")] internal static class FurnitureAwakePatch { [HarmonyPrefix] static void Prefix(AutoParentToShip __instance) { FurnitureMarker m = __instance.GetComponent<FurnitureMarker>(); if (m) Furniture.BindReplica(m, false); } }
+    [HarmonyPatch(typeof(AutoParentToShip), "Awake")]
+    internal static class FurnitureAwakePatch
+    {
+        [HarmonyPrefix]
+        static void Prefix(AutoParentToShip __instance)
+        {
+            FurnitureMarker marker = __instance.GetComponent<FurnitureMarker>();
+            if (marker) Furniture.BindReplica(marker, false);
+        }
+    }
 }
