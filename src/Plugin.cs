@@ -87,7 +87,7 @@ namespace ShipSmokeDispenser
             DontDestroyOnLoad(runnerObject);
             runner = runnerObject.AddComponent<Runner>();
             SmokeSpeedFix.Apply(harmony, assembly, Logger);
-            Logger.LogInfo("Ship Smoke Dispenser 0.3.4 loaded. "
+            Logger.LogInfo($"Ship Smoke Dispenser {Version} loaded. "
                 + "Install on host AND all clients, alongside LethalSmokes.");
         }
 
